@@ -189,13 +189,16 @@ public class JobTests
         Host.With(p =>
         {
             var status = Host.Sub(p, "wiz_licence");
-            Host.WaitFor(() => ((string)Host.Prop(status, "extension:uiDefinition")).Contains("2 lights, 2 online"), "the lights online");
+            Func<string> ui = () => (string)Host.Prop(status, "extension:uiDefinition");
+            Host.WaitFor(() => ui().Contains("2 lights, 2 online") && ui().Contains("scan 2 of 2 addresses, typed 0 of 0."), "the range search");
 
-            var ui = (string)Host.Prop(status, "extension:uiDefinition");
-            Assert.Contains("line1label=\"Found 2: broadcast 2, scan 0 of 0 addresses, typed 0 of 2.", ui);
-            Assert.Contains("line1label=\"Trial ended\" line2label=\"Licence needed from driver-licensing.example\"", ui);
+            // A search with nothing to sweep counts none found by the sweep.
+            Host.Configure(p, Act.Apply, "ScanRanges=", "LightAddresses=127.0.0.101,127.0.0.102");
+            Host.WaitFor(() => ui().Contains("typed 0 of 2."), "the search by address");
+            Assert.Contains("line1label=\"Found 2: broadcast 2, scan 0 of 0 addresses, typed 0 of 2.", ui());
+            Assert.Contains("line1label=\"Trial ended\" line2label=\"Licence needed from driver-licensing.example\"", ui());
             Assert.Equal("Trial ended | licence needed", Host.Prop(status, "mainStatus"));
-        }, "LightAddresses=127.0.0.101,127.0.0.102");
+        }, "ScanRanges=127.0.0.101-102");
     }
 
     [Fact]

@@ -316,7 +316,7 @@ namespace GalroRen
             HashSet<string> asked = new HashSet<string>();
             // Counts the list as given, including entries that do not parse and duplicates.
             LastScanned = hosts == null ? 0 : hosts.Count;
-            if (hosts == null || hosts.Count == 0) return new List<WizFound>();
+            if (hosts == null || hosts.Count == 0) { LastScanFound = 0; return new List<WizFound>(); }
 
             Dictionary<string, object> query = new Dictionary<string, object>();
             query["method"] = "getPilot";
