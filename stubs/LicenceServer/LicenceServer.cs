@@ -36,19 +36,28 @@ public sealed class LicenceServer : IDisposable
     {
         while (true)
         {
-            HttpListenerContext c;
-            try { c = _listener.GetContext(); }
-            catch (Exception) { return; }
-
-            string path = c.Request.Url!.AbsolutePath.Trim('/');
-            string? body = path == "licence" ? "{\"state\":\"Expired\"}"
-                : path == "version" ? "{\"version\":\"" + _newest + "\"}"
-                : null;
-            c.Response.StatusCode = body == null ? 404 : 200;
-            c.Response.ContentType = "application/json";
-            c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body ?? ""));
-            c.Response.Close();
-            Console.WriteLine("licence server: " + c.Request.Url.PathAndQuery + " -> " + c.Response.StatusCode + " " + body);
+            try
+            {
+                HttpListenerContext c = _listener.GetContext();
+                string path = c.Request.Url!.AbsolutePath.Trim('/');
+                string? body = path == "licence" ? "{\"state\":\"Expired\"}"
+                    : path == "version" ? "{\"version\":\"" + _newest + "\"}"
+                    : null;
+                c.Response.StatusCode = body == null ? 404 : 200;
+                c.Response.ContentType = "application/json";
+                c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body ?? ""));
+                c.Response.Close();
+                Console.WriteLine("licence server: " + c.Request.Url.PathAndQuery + " -> " + c.Response.StatusCode + " " + body);
+            }
+            // Closing the listener also ends a request it is still answering; a client that
+            // hangs up only ends its own request.
+            catch (Exception)
+            {
+                if (!_listener.IsListening)
+                {
+                    return;
+                }
+            }
         }
     }
 }
