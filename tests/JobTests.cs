@@ -56,7 +56,7 @@ public class JobTests
         {
             var tile = Host.Sub(p, "wiz_a8bb50000041");
             WizProtocol.SetPilot("127.0.0.41", WizProtocol.Params("state", true, "dimming", 50, "temp", 2700));
-            Host.WaitFor(() => (string)Host.Prop(tile, "mainStatus") == "On · 50% · 2700K", "the polled state");
+            Host.WaitFor(() => (string)Host.Prop(tile, "mainStatus") == "On · 50% · 2700K | " + Host.LockedNote, "the polled state");
 
             bulb.Dispose();
             Host.WaitFor(() => (string)Host.Prop(tile, "mainStatus") == "Offline | Offline: no answer from 127.0.0.41", "Offline");
@@ -101,6 +101,7 @@ public class JobTests
         {
             var tile = Host.Sub(p, "wiz_a8bb50000061");
             Host.WaitFor(() => (bool)Host.Prop(tile, "onlineIndicator:isOnline"), "the first poll");
+            Assert.Equal("On · 100% · 2700K | " + Host.LockedNote, Host.Prop(tile, "mainStatus"));
             tile.Entity.PropertyChanged += (id, v) => { if (id == "lastResult") lock (notes) notes.Add(v.GetValue<string>()); };
 
             Assert.Equal("Completed", tile.Entity.RunCommand("off", new Dictionary<string, string>()).ToString());
@@ -156,7 +157,8 @@ public class JobTests
 
             rgb.Entity.RunCommand("lightDimmer:setLevel", new Dictionary<string, string> { ["level"] = "0.3" });
             Assert.Equal(0.3, Host.Prop(rgb, "lightDimmer:level"));
-            Host.WaitFor(() => (string)Host.Prop(Host.Sub(p, "wiz_a8bb50000081"), "lastResult") == Host.LockedNote, "the gate");
+            // Refused by the gate, so once the feedback hold ends the poll shows the light's own level.
+            Host.WaitFor(() => (double)Host.Prop(rgb, "lightDimmer:level") == 1, "the polled level");
             Assert.Equal(100, WizProtocol.GetPilot("127.0.0.81").Dimming);
         }, "LightAddresses=127.0.0.81,127.0.0.82", "PollSeconds=3");
     }

@@ -611,6 +611,9 @@ namespace GalroRen
                 var id4 = f.Mac.Length >= 4 ? f.Mac.Substring(f.Mac.Length - 4).ToUpperInvariant() : f.Mac.ToUpperInvariant();
 
                 l.Tile = new WizLightTile(id, f.Mac, "Halo WiZ Pro " + id4, l.Module, SendAction, _baseConfigArgs);
+                // OnLicenceChanged reaches only the tiles that exist, so a tile found later starts
+                // with the locked note.
+                if (!Allowed()) l.Tile.SetNote(LockedNote);
                 l.Config = l.Tile.ConfigurationController;
                 _lights[f.Mac] = l;
 
