@@ -1,5 +1,4 @@
 using System;
-using CyteVo.Licensing;
 
 namespace GalroRen
 {
