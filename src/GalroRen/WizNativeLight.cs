@@ -96,12 +96,12 @@ namespace GalroRen
                 // Colour mode means the device reports RGB and no Kelvin. The emulated Kelvin then
                 // shows 0 and the sliders show the RGB colour; otherwise saturation is pinned to
                 // 0.
-                bool WGated = s.HasRgb && s.Temp <= 0;
-                if (_emuTemp != null) _emuTemp.Show(WGated ? 0 : s.Temp);
+                bool colourMode = s.HasRgb && s.Temp <= 0;
+                if (_emuTemp != null) _emuTemp.Show(colourMode ? 0 : s.Temp);
                 if (_temp != null && s.Temp > 0) _temp.Show(s.Temp);
                 if (_hs != null)
                 {
-                    if (WGated) // colour mode: show hue/saturation from the RGB value
+                    if (colourMode) // colour mode: show hue/saturation from the RGB value
                     {
                         double h, sa; RgbToHs(s.R, s.G, s.B, out h, out sa);
                         _hs.Show(h, sa);
@@ -212,8 +212,8 @@ namespace GalroRen
         // Dimmer entity: level 0..1 on a relative range with step 0.01.
         private sealed class DimmerPart
         {
-            private readonly WizNativeLight _o;
-            internal DimmerPart(WizNativeLight o) { _o = o; LevelRange = new DriverEntityValueRelativeRange(0.01); }
+            private readonly WizNativeLight _light;
+            internal DimmerPart(WizNativeLight light) { _light = light; LevelRange = new DriverEntityValueRelativeRange(0.01); }
 
             [EntityProperty(Id = "lightDimmer:levelRange")]
             public DriverEntityValueRelativeRange LevelRange { get; private set; }
@@ -228,25 +228,25 @@ namespace GalroRen
                 if (level > 1) level = 1;
                 // Up to 1%, including 0, counts as a boot artefact inside the guard window. The
                 // command is dropped entirely, with no display change and nothing queued.
-                if (level <= 0.011 && _o.InStartupGuard()) return;             // boot artefact: no change
+                if (level <= 0.011 && _light.InStartupGuard()) return;             // boot artefact: no change
                 // Show the new level before it is sent, so the UI reflects the command at once.
                 Show(level);
-                _o.Queue(a => SetBrightness(a, level));
+                _light.Queue(a => SetBrightness(a, level));
             }
 
             internal void Show(double level)
             {
                 if (Math.Abs(Level - level) < 0.0001) return;
                 Level = level;
-                _o.Publish("lightDimmer:level", new DriverEntityValue(level));
+                _light.Publish("lightDimmer:level", new DriverEntityValue(level));
             }
         }
 
         // Tunable white: real Kelvin level, 2200-6500.
         private sealed class TempPart
         {
-            private readonly WizNativeLight _o;
-            internal TempPart(WizNativeLight o) { _o = o; Range = new DriverEntityValueRange(2200.0, 6500.0, 1.0); Level = 2700; }
+            private readonly WizNativeLight _light;
+            internal TempPart(WizNativeLight light) { _light = light; Range = new DriverEntityValueRange(2200.0, 6500.0, 1.0); Level = 2700; }
 
             [EntityProperty(Id = "lightColorTemperature:range", Units = "Kelvin")]
             public DriverEntityValueRange Range { get; private set; }
@@ -259,7 +259,7 @@ namespace GalroRen
             {
                 int k = (int)Math.Max(2200, Math.Min(6500, level));
                 Show(k);
-                _o.Queue(a => { a.Power = true; a.Temp = k; a.HasRgb = false; });
+                _light.Queue(a => { a.Power = true; a.Temp = k; a.HasRgb = false; });
             }
 
             internal void Show(int k)
@@ -268,7 +268,7 @@ namespace GalroRen
                 // real Kelvin stays shown.
                 if (k < 2200 || Level == k) return;   // ignore clears
                 Level = k;
-                _o.Publish("lightColorTemperature:level", new DriverEntityValue((long)k));
+                _light.Publish("lightColorTemperature:level", new DriverEntityValue((long)k));
             }
         }
 
@@ -276,8 +276,8 @@ namespace GalroRen
         // clamped to 2200-6500 and switches the light back to white.
         private sealed class EmuTempPart
         {
-            private readonly WizNativeLight _o;
-            internal EmuTempPart(WizNativeLight o) { _o = o; Range = new DriverEntityValueRange(0.0, 6500.0, 1.0); Level = 0; }
+            private readonly WizNativeLight _light;
+            internal EmuTempPart(WizNativeLight light) { _light = light; Range = new DriverEntityValueRange(0.0, 6500.0, 1.0); Level = 0; }
 
             [EntityProperty(Id = "lightEmulatedColorTemperature:range", Units = "Kelvin")]
             public DriverEntityValueRange Range { get; private set; }
@@ -294,14 +294,14 @@ namespace GalroRen
                 Show(k);
                 // A Kelvin set clears RGB for the same reason, in case a colour was merged earlier
                 // in the window.
-                _o.Queue(a => { a.Power = true; a.Temp = k; a.HasRgb = false; });   // clear RGB so the Kelvin applies
+                _light.Queue(a => { a.Power = true; a.Temp = k; a.HasRgb = false; });   // clear RGB so the Kelvin applies
             }
 
             internal void Show(int k)
             {
                 if (Level == k) return;
                 Level = k;
-                _o.Publish("lightEmulatedColorTemperature:level", new DriverEntityValue((long)k));
+                _light.Publish("lightEmulatedColorTemperature:level", new DriverEntityValue((long)k));
             }
         }
 
@@ -309,12 +309,12 @@ namespace GalroRen
         // A hue set while saturation is below 5% seeds full saturation, so the hue shows.
         private sealed class ColourPart
         {
-            private readonly WizNativeLight _o;
+            private readonly WizNativeLight _light;
             private double _hue;   // 0-1
             private double _sat;   // 0-1
-            internal ColourPart(WizNativeLight o)
+            internal ColourPart(WizNativeLight light)
             {
-                _o = o;
+                _light = light;
                 HueRange = new DriverEntityValueRelativeRange(0.002785515320334262);
                 SaturationRange = new DriverEntityValueRelativeRange(0.01);
             }
@@ -359,8 +359,8 @@ namespace GalroRen
                 Show(h, s);
                 int r, g, b;
                 HsToRgb(h, s, out r, out g, out b);
-                if (v > 0.011) _o._dimmer.Show(v);
-                _o.Queue(a =>
+                if (v > 0.011) _light._dimmer.Show(v);
+                _light.Queue(a =>
                 {
                     // Clearing Temp makes the device take the RGB value rather than a Kelvin
                     // merged earlier in the same window.
@@ -377,7 +377,7 @@ namespace GalroRen
                 Show(h, s);
                 int r, g, b;
                 HsToRgb(h, s, out r, out g, out b);
-                _o.Queue(a => { a.Power = true; a.HasRgb = true; a.R = r; a.G = g; a.B = b; a.Temp = null; });
+                _light.Queue(a => { a.Power = true; a.HasRgb = true; a.R = r; a.G = g; a.B = b; a.Temp = null; });
             }
 
             internal void Show(double h, double s)
@@ -385,8 +385,8 @@ namespace GalroRen
                 // Feedback also updates the cached hue and saturation, so a later single-axis set
                 // keeps the device's value for the other axis.
                 _hue = h; _sat = s;
-                if (Math.Abs(Hue - h) >= 0.0001) { Hue = h; _o.Publish("lightColor:hue", new DriverEntityValue(h)); }
-                if (Math.Abs(Saturation - s) >= 0.0001) { Saturation = s; _o.Publish("lightColor:saturation", new DriverEntityValue(s)); }
+                if (Math.Abs(Hue - h) >= 0.0001) { Hue = h; _light.Publish("lightColor:hue", new DriverEntityValue(h)); }
+                if (Math.Abs(Saturation - s) >= 0.0001) { Saturation = s; _light.Publish("lightColor:saturation", new DriverEntityValue(s)); }
             }
 
             // White: there is no meaningful hue/saturation. Pin sat at 0 rather than
@@ -396,7 +396,7 @@ namespace GalroRen
                 if (Math.Abs(Saturation) >= 0.0001)
                 {
                     Saturation = 0.0; _sat = 0.0;
-                    _o.Publish("lightColor:saturation", new DriverEntityValue(0.0));
+                    _light.Publish("lightColor:saturation", new DriverEntityValue(0.0));
                 }
             }
         }

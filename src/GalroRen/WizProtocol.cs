@@ -58,8 +58,8 @@ namespace GalroRen
                     // Replies that do not parse are skipped until this deadline. Each Receive can
                     // still wait the full timeout, so one attempt may last up to about twice
                     // timeoutMs.
-                    DateTime give = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-                    while (DateTime.UtcNow < give)
+                    DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                    while (DateTime.UtcNow < deadline)
                     {
                         IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
                         byte[] reply;
@@ -216,11 +216,11 @@ namespace GalroRen
                     // first copy is lost.
                     for (int burst = 0; burst < 2; burst++)
                     {
-                        foreach (IPAddress subnet in BroadcastTargets())
+                        foreach (IPAddress target in BroadcastTargets())
                         {
                             // A failed send to one target is ignored so the remaining targets
                             // still get the datagram.
-                            try { client.Send(datagram, datagram.Length, new IPEndPoint(subnet, Port)); }
+                            try { client.Send(datagram, datagram.Length, new IPEndPoint(target, Port)); }
                             catch (Exception) { }
                         }
 
@@ -283,7 +283,7 @@ namespace GalroRen
 
         internal static string DescribeNetworks()
         {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            StringBuilder sb = new StringBuilder();
             try
             {
                 foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())

@@ -104,7 +104,7 @@ namespace GalroRen
         /// Escapes enough for double-quoted attribute values, which is the only place Card uses it;
         /// apostrophes are left as they are.
         /// </summary>
-        private static string X(string text)
+        private static string XmlEscape(string text)
         {
             // Ampersand first, or every escape after it is double-escaped.
             return (text ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
@@ -114,8 +114,8 @@ namespace GalroRen
         {
             // The id goes in unescaped, so it must be XML-safe text; every caller passes a
             // literal.
-            return "<textdisplay id=\"" + id + "\" title=\"" + X(title) + "\" line1label=\"" + X(line1) + "\""
-                 + (string.IsNullOrEmpty(line2) ? "" : " line2label=\"" + X(line2) + "\"") + "/>";
+            return "<textdisplay id=\"" + id + "\" title=\"" + XmlEscape(title) + "\" line1label=\"" + XmlEscape(line1) + "\""
+                 + (string.IsNullOrEmpty(line2) ? "" : " line2label=\"" + XmlEscape(line2) + "\"") + "/>";
         }
 
         private string LicenceHeadline()
