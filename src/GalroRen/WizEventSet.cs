@@ -56,10 +56,9 @@ namespace GalroRen
                 var cmdDef = new DriverEntityCommandDefinition(
                     new Dictionary<string, DriverEntityParameterDefinition>(),
                     null, null, new DriverEntityLocalizedString("Test - " + name, null));
-                string captured = key;
                 _addCommand(commandId, new WizTestEventCommand(commandId, cmdDef,
                     new DriverEntityCommandMetadata(true, false),
-                    () => Raise(captured)));
+                    () => Raise(key)));
                 return true;
             }
         }

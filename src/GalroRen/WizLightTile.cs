@@ -122,9 +122,8 @@ namespace GalroRen
             AddUiCommand("dim_up", "Brighter", () => Act(new WizAction { DimDelta = 10 }));
             AddUiCommand("dim_dn", "Dimmer", () => Act(new WizAction { DimDelta = -10 }));
 
-            foreach (int lv in Levels)
+            foreach (int l in Levels)
             {
-                int l = lv;
                 AddUiCommand("level" + l, "Brightness " + l + "%", () => Act(new WizAction { Dimming = l }));
             }
             if (_hasWhite)
@@ -141,9 +140,8 @@ namespace GalroRen
             {
                 foreach (Preset c in Colours)
                 {
-                    Preset cc = c;
                     AddUiCommand("col_" + c.Id, "Colour: " + c.Name,
-                        () => Act(new WizAction { HasRgb = true, R = cc.R, G = cc.G, B = cc.B }));
+                        () => Act(new WizAction { HasRgb = true, R = c.R, G = c.G, B = c.B }));
                 }
             }
             for (int i = 0; i < SceneIds.Length; i++)

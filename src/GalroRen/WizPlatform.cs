@@ -64,11 +64,10 @@ namespace GalroRen
         public WizPlatform(DriverControllerCreationArgs args, DriverImplementationResources resources)
             : base("$root")
         {
-            var baseConfig = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
-            _baseConfigArgs = baseConfig;
+            _baseConfigArgs = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
 
             ConfigurationController = new DelegateDataDrivenConfigurationController(
-                baseConfig,
+                _baseConfigArgs,
                 ApplyConfigurationItems,
                 setTransportImplementation: null);
 
